@@ -12,10 +12,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
 using System.Windows.Threading;
 
 namespace Silverlight5_Speex
@@ -354,7 +351,7 @@ namespace Silverlight5_Speex
         {
             var added = e.AddedItems;
             if (added.Count > 0)
-                fileToPlay = ((Silverlight5_Speex.Audio.FileItem)added[0]).filePath;
+                fileToPlay = ((Silverlight5_Speex.Audio.FileItem)added[0]).FilePath;
 
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using NSpeex;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Threading;
 using System.IO.IsolatedStorage;
 
