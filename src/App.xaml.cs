@@ -51,9 +51,9 @@ namespace Silverlight5_Speex
             try
             {
                 string errorMsg = e.ExceptionObject.Message + e.ExceptionObject.StackTrace;
-                // Double quotes and CRLF pairs are replaced because the message is spliced into a
+                // Double quotes and line breaks are replaced because the message is spliced into a
                 // double-quoted JavaScript string literal below.
-                errorMsg = errorMsg.Replace('"', '\'').Replace("\r\n", @"\n");
+                errorMsg = errorMsg.Replace('"', '\'').Replace(Environment.NewLine, @"\n");
 
                 // Any failure here, such as the HTML bridge being unavailable, is swallowed by the
                 // empty catch so reporting can never raise a second error.

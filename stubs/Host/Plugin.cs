@@ -26,20 +26,7 @@ namespace Host
             {
                 string line;
                 while ((line = Console.ReadLine()) != null)
-                {
-                    var typed = line;
-                    dispatcher.BeginInvoke(() =>
-                    {
-                        try
-                        {
-                            Type(typed);
-                        }
-                        finally
-                        {
-                            Console.Write(Show());
-                        }
-                    });
-                }
+                    Post(line);
                 dispatcher.BeginInvoke(() => app.OnExit());
                 dispatcher.BeginInvoke(null);
             }) { IsBackground = true }.Start();
@@ -68,9 +55,27 @@ namespace Host
         }
 
         /// <summary>
+        /// Queues a typed line on the dispatcher loop, then the page as it shows after it.
+        /// </summary>
+        public static void Post(string line)
+        {
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                try
+                {
+                    Type(line);
+                }
+                finally
+                {
+                    Console.Write(Show());
+                }
+            });
+        }
+
+        /// <summary>
         /// Does what a typed line says: "click NAME", "select NAME INDEX" or "set NAME VALUE".
         /// </summary>
-        public static void Type(string line)
+        static void Type(string line)
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var element = words.Length > 1 ? ((FrameworkElement)app.RootVisual).FindName(words[1]) : null;

@@ -1,15 +1,18 @@
 // Stand-in for the Silverlight 5 plug-in's dispatcher (System.Windows.Threading): one loop, run on the
-// host's thread, for every event, timer tick and device callback; and for the browser page that holds
-// the plug-in (System.Windows.Browser), which only writes the scripts it is given to standard error.
+// host's thread, for every event, timer tick and device callback, each at its time; and for the browser
+// page that holds the plug-in (System.Windows.Browser), which only writes the scripts it is given to
+// standard error.
 using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace System.Windows.Threading
 {
     public class Dispatcher
     {
         readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        // What the loop itself queues for later (timer ticks, capture buffers, media samples), by due time.
+        readonly List<KeyValuePair<DateTime, Action>> timed = new List<KeyValuePair<DateTime, Action>>();
 
         public void BeginInvoke(Action a)
         {
@@ -18,7 +21,7 @@ namespace System.Windows.Threading
 
         internal void BeginInvoke(TimeSpan delay, Action a)
         {
-            Task.Delay(delay > TimeSpan.Zero ? delay : TimeSpan.Zero).ContinueWith(t => BeginInvoke(a));
+            timed.Add(new KeyValuePair<DateTime, Action>(DateTime.Now + delay, a));
         }
 
         /// <summary>
@@ -28,10 +31,24 @@ namespace System.Windows.Threading
         /// </summary>
         internal void Run(int milliseconds)
         {
-            var clock = Stopwatch.StartNew();
-            Action action;
-            while (queue.TryTake(out action, milliseconds < 0 ? -1 : Math.Max(0, milliseconds - (int)clock.ElapsedMilliseconds)) && action != null)
+            var end = milliseconds < 0 ? DateTime.MaxValue : DateTime.Now.AddMilliseconds(milliseconds);
+            while (true)
             {
+                var now = DateTime.Now;
+                var first = timed.OrderBy(t => t.Key).FirstOrDefault();
+                Action action = first.Value;
+                if (now >= end)
+                    return;
+                if (action != null && first.Key <= now)
+                    timed.Remove(first);
+                else
+                {
+                    var next = action != null && first.Key < end ? first.Key : end;
+                    if (!queue.TryTake(out action, next == DateTime.MaxValue ? -1 : (int)Math.Ceiling((next - now).TotalMilliseconds)))
+                        continue;
+                    if (action == null)
+                        return;
+                }
                 try
                 {
                     action();
