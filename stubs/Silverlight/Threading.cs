@@ -35,10 +35,10 @@ namespace System.Windows.Threading
             while (true)
             {
                 var now = DateTime.Now;
-                var first = timed.OrderBy(t => t.Key).FirstOrDefault();
-                Action action = first.Value;
                 if (now >= end)
                     return;
+                var first = timed.OrderBy(t => t.Key).FirstOrDefault();
+                var action = first.Value;
                 if (action != null && first.Key <= now)
                     timed.Remove(first);
                 else
