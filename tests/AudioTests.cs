@@ -22,7 +22,7 @@ public class AudioTests
         return pcm;
     }
 
-    static double Rms(byte[] pcm)
+    public static double Rms(byte[] pcm)
     {
         return Math.Sqrt(Enumerable.Range(0, pcm.Length / 2).Average(i => Math.Pow(BitConverter.ToInt16(pcm, i * 2), 2)));
     }

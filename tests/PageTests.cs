@@ -17,7 +17,9 @@ public class PageTests
         folder = Directory.CreateDirectory(Path.Combine(folder, "Documents")).FullName;
         var wav = new MemoryStream();
         var writer = new BinaryWriter(wav);
-        writer.Write("RIFF\0\0\0\0WAVEfmt \x10\0\0\0\x01\0\x02\0\x44\xAC\0\0\x10\xB1\x02\0\x04\0\x10\0data"u8);
+        writer.Write("RIFF\0\0\0\0WAVEfmt \x10\0\0\0"u8);
+        writer.Write(Convert.FromHexString("0100020044AC000010B1020004001000"));
+        writer.Write("data"u8);
         writer.Write(88200 * 3);
         for (int i = 0; i < 3; i++)
             writer.Write(AudioTests.Tone());
@@ -91,6 +93,7 @@ public class PageTests
         var played = File.ReadAllBytes(Path.Combine(folder, "speaker.wav"));
         Assert.Equal("0100020044AC000010B10200040010000000", Convert.ToHexString(played, 20, 18));
         Assert.Equal(records * 68 * 640 * 2, BitConverter.ToInt32(played, 42));
+        Assert.True(AudioTests.Rms(played[46..]) > 1000);
         Assert.Contains("Button StartPlaying \"Play\" enabled", Plugin.Show());
 
         Plugin.Post("click StartPlaying");
