@@ -45,7 +45,7 @@ public class AudioTests
         var high = Encode(10, tone);
         var decoded = new CustomSourcePlayer().Decode(high);
 
-        // 44100 samples hold 68 whole frames of 640; the 580 left over are dropped.
+        // 44100 samples hold 68 whole frames of 640; the 580 left over wait for the next buffer.
         Assert.Equal(68 * 640 * 2, decoded.Length);
         Assert.InRange(Rms(decoded) / Rms(tone), 0.7, 1.3);
         Assert.True(high.Length > low.Length);

@@ -89,10 +89,10 @@ public class PageTests
         Plugin.Post("click StartPlaying");
         Plugin.Run(2000);
 
-        // Each record decodes to 68 whole frames of 640 samples.
+        // The records decode to the whole frames of 640 samples that their half-seconds hold.
         var played = File.ReadAllBytes(Path.Combine(folder, "speaker.wav"));
         Assert.Equal("0100020044AC000010B10200040010000000", Convert.ToHexString(played, 20, 18));
-        Assert.Equal(records * 68 * 640 * 2, BitConverter.ToInt32(played, 42));
+        Assert.Equal(records * 44100 / 640 * 640 * 2, BitConverter.ToInt32(played, 42));
         Assert.True(AudioTests.Rms(played[46..]) > 1000);
         Assert.Contains("Button StartPlaying \"Play\" enabled", Plugin.Show());
 

@@ -158,9 +158,9 @@ namespace Silverlight5_Speex.Audio
         {
             try
             {
-                // The output array holds up to 44100 samples, one second at the declared rate,
-                // which bounds what a single record can decode to.
-                short[] samples = new short[_audioSampleRate];
+                // The output array holds up to 88200 samples, one second at the declared rate and
+                // channels, which bounds what a single record can decode to.
+                short[] samples = new short[_audioSampleRate * _audioChannels];
                 int decodedBytes = decoder.Decode(encodedData, 0, encodedData.Length, samples, 0, false);
 
                 byte[] decodedBuffer = null;
@@ -186,8 +186,8 @@ namespace Silverlight5_Speex.Audio
             }
             catch (Exception Ex)
             {
-                // A decode failure returns null, which the sample built from it cannot accept.
-                return null;
+                // A decode failure goes on to the caller with its own cause.
+                throw;
             }
         }
         #endregion

@@ -62,6 +62,8 @@ namespace Silverlight5_Speex.Audio
 
         int numSamples = 0;
         short encodedByteSize = 0;
+        // Samples short of a whole codec frame, kept for the next buffer.
+        short[] leftover = new short[0];
 
 
         #endregion
@@ -116,20 +118,23 @@ namespace Silverlight5_Speex.Audio
         }
         public byte[] EncodeAudio(byte[] rawData)
         {
-            int numSamples = rawData.Length / 2;
+            int numSamples = leftover.Length + rawData.Length / 2;
             short[] samples = new short[numSamples];
+            leftover.CopyTo(samples, 0);
 
             //In the sample framework, the data is provided as a byte array, so the short
             //values need to be constructed from the data.
             for (int i = 0; i < rawData.Length; i += 2)
             {
-                samples[i / 2] = BitConverter.ToInt16(rawData, i);
+                samples[leftover.Length + i / 2] = BitConverter.ToInt16(rawData, i);
             }
 
 
-            // Only whole codec frames are encoded; leftover samples, fewer than FrameSize, are
-            // dropped from this buffer.
+            // Only whole codec frames are encoded; leftover samples, fewer than FrameSize, wait
+            // for the next buffer.
             numSamples -= (numSamples % encoder.FrameSize);
+            leftover = new short[samples.Length - numSamples];
+            Array.Copy(samples, numSamples, leftover, 0, leftover.Length);
             // The output buffer matches the raw input size, which the compressed data is expected
             // to fit inside.
             byte[] buffer2 = new byte[rawData.Length];
