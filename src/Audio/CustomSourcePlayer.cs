@@ -32,7 +32,7 @@ namespace Silverlight5_Speex.Audio
         private long _currentAudioTimeStamp = 0;
         private int _audioStreamOffset = 0;
         MemoryStream memStream = new MemoryStream();
-        short encodedSamples = 0;
+        short encodedByteSize = 0;
         WaveFormatEx _waveFormat = new WaveFormatEx();
         private Dictionary<MediaSampleAttributeKeys, string> _emptySampleDict = new Dictionary<MediaSampleAttributeKeys, string>();
         private SpeexDecoder decoder = new SpeexDecoder(BandMode.UltraWide, true);
@@ -83,13 +83,13 @@ namespace Silverlight5_Speex.Audio
         private MediaStreamDescription PrepareAudio()
         {
             // 44100 × 2 × 16 / 8 = 176400 bytes per second.
-            var _averageBytesPerSecond = _audioSampleRate * _audioChannels * _audioBitsPerSample / 8;
+            var averageBytesPerSecond = _audioSampleRate * _audioChannels * _audioBitsPerSample / 8;
 
             // Populate the WaveFormatEx struct with our
             // audio information.
             _waveFormat = new WaveFormatEx();
             _waveFormat.BitsPerSample = _audioBitsPerSample;
-            _waveFormat.AvgBytesPerSec = _averageBytesPerSecond;
+            _waveFormat.AvgBytesPerSec = averageBytesPerSecond;
             _waveFormat.Channels = _audioChannels;
             // BlockAlign 4 is 2 channels × 2 bytes per sample.
             _waveFormat.BlockAlign = 4;
@@ -126,8 +126,8 @@ namespace Silverlight5_Speex.Audio
             // and leads to MediaEnded.
             if (reader.BaseStream.Position < reader.BaseStream.Length)
             {
-                encodedSamples = BitConverter.ToInt16(reader.ReadBytes(2), 0);
-                byte[] tempBuffer = Decode(reader.ReadBytes(encodedSamples));
+                encodedByteSize = BitConverter.ToInt16(reader.ReadBytes(2), 0);
+                byte[] tempBuffer = Decode(reader.ReadBytes(encodedByteSize));
 
                 memStream = new MemoryStream(tempBuffer);
 
@@ -161,30 +161,28 @@ namespace Silverlight5_Speex.Audio
                 // The output array holds up to 88200 samples, one second at the declared rate and
                 // channels, which bounds what a single record can decode to.
                 short[] samples = new short[_audioSampleRate * _audioChannels];
-                int decodedBytes = decoder.Decode(encodedData, 0, encodedData.Length, samples, 0, false);
+                int decodedSamples = decoder.Decode(encodedData, 0, encodedData.Length, samples, 0, false);
 
-                byte[] decodedBuffer = null;
-
-                decodedBuffer = new byte[decodedBytes * 2];
+                byte[] decodedBuffer = new byte[decodedSamples * 2];
 
                 try
                 {
                     // Each short is split into two bytes in BitConverter's platform order, which
                     // is little-endian on the platforms Silverlight targets.
-                    for (int i = 0, j = 0; i < decodedBytes; i++, j += 2)
+                    for (int i = 0, j = 0; i < decodedSamples; i++, j += 2)
                     {
                         var bytes = BitConverter.GetBytes(samples[i]);
                         decodedBuffer[j] = bytes[0];
                         decodedBuffer[j + 1] = bytes[1];
                     }
                 }
-                catch (Exception iie)
+                catch (Exception)
                 {
                     return decodedBuffer;
                 }
                 return decodedBuffer;
             }
-            catch (Exception Ex)
+            catch (Exception)
             {
                 // A decode failure goes on to the caller with its own cause.
                 throw;
