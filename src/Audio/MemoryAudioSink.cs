@@ -60,7 +60,7 @@ namespace Silverlight5_Speex.Audio
             }
         }
 
-        int numSamples = 0;
+        int numBuffers = 0;
         short encodedByteSize = 0;
         // Samples short of a whole codec frame, kept for the next buffer.
         short[] leftover = new short[0];
@@ -95,7 +95,7 @@ namespace Silverlight5_Speex.Audio
         }
         protected override void OnSamples(long sampleTimeInHundredNanoseconds, long sampleDurationInHundredNanoseconds, byte[] sampleData)
         {
-            numSamples++;
+            numBuffers++;
 
             byte[] encodedBuffer = EncodeAudio(sampleData);
             // Duration is measured by wall clock from capture start, in whole seconds truncated
@@ -111,7 +111,7 @@ namespace Silverlight5_Speex.Audio
                 writer.Write(BitConverter.GetBytes(encodedByteSize));
                 writer.Write(encodedBuffer);
             }
-            catch (Exception iie)
+            catch (Exception)
             {
             }
             #endregion
@@ -137,9 +137,9 @@ namespace Silverlight5_Speex.Audio
             Array.Copy(samples, numSamples, leftover, 0, leftover.Length);
             // The output buffer matches the raw input size, which the compressed data is expected
             // to fit inside.
-            byte[] buffer2 = new byte[rawData.Length];
+            byte[] outputBuffer = new byte[rawData.Length];
 
-            int encodedBytes = encoder.Encode(samples, 0, numSamples, buffer2, 0, buffer2.Length);
+            int encodedBytes = encoder.Encode(samples, 0, numSamples, outputBuffer, 0, outputBuffer.Length);
 
             byte[] encodedBuffer = null;
             // When nothing was encoded this returns null, and writing its Length then throws
@@ -148,7 +148,7 @@ namespace Silverlight5_Speex.Audio
             {
                 encodedBuffer = new byte[encodedBytes];
                 // skapiranje enkodovanog zvuka
-                Array.Copy(buffer2, 0, encodedBuffer, 0, encodedBytes);
+                Array.Copy(outputBuffer, 0, encodedBuffer, 0, encodedBytes);
             }
 
             return encodedBuffer;
