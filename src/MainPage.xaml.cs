@@ -48,10 +48,7 @@ namespace Silverlight5_Speex
                     var readDataSize = BitConverter.ToInt32(reader.ReadBytes(4), 0);
                     var dvc = reader.ReadBytes(readDataSize);
 
-                    var fl = new FileList(FileItems);
-                    // The FileList built on the line above is replaced by the deserialized one;
-                    // only the stored list reaches FileItems.
-                    fl = (FileList)WriteFromByte(dvc);
+                    var fl = (FileList)WriteFromByte(dvc);
                     FileItems = fl._files;
 
                     reader.Close();
@@ -62,8 +59,8 @@ namespace Silverlight5_Speex
             };
         }
 
-        private Silverlight5_Speex.Audio.MemoryAudioSink _sink;
-        private Silverlight5_Speex.Audio.CustomSourcePlayer _mediaSource;
+        private MemoryAudioSink _sink;
+        private CustomSourcePlayer _mediaSource;
         private DispatcherTimer timer;
         private short _quality = 3;
         /// <summary>
@@ -322,10 +319,9 @@ namespace Silverlight5_Speex
 
         public static byte[] WriteFromObject(FileList files)
         {
-            FileList obj = files;
             MemoryStream ms = new MemoryStream();
             var dcs = new DataContractSerializer(typeof(FileList));
-            dcs.WriteObject(ms, obj);
+            dcs.WriteObject(ms, files);
             // ovim se dobije ceo slog ako koristis BinaryWriter
             byte[] buffer = ms.ToArray();
             ms.Close();
@@ -338,8 +334,7 @@ namespace Silverlight5_Speex
             MemoryStream ms = new MemoryStream(array);
             DataContractSerializer dcs = new DataContractSerializer(typeof(FileList));
             // The result is returned as object; the caller casts it to FileList.
-            object t = (object)dcs.ReadObject(ms);
-            return t;
+            return dcs.ReadObject(ms);
         }
 
         #endregion
@@ -351,7 +346,7 @@ namespace Silverlight5_Speex
         {
             var added = e.AddedItems;
             if (added.Count > 0)
-                fileToPlay = ((Silverlight5_Speex.Audio.FileItem)added[0]).FilePath;
+                fileToPlay = ((FileItem)added[0]).FilePath;
 
         }
 
